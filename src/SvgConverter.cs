@@ -127,10 +127,10 @@ namespace Privobex.Svg
 
         private Drawing ConvertPolygon(XElement polygon)
         {
-            // The points list becomes path markup by adding a leading move command. For example,
-            // "0,0 10,0 10,10" becomes "M0,0 10,0 10,10", and the coordinates after the first are
-            // read as implicit line segments. The figure is left open.
-            var geometry = Geometry.Parse("M" + (string)polygon.Attribute("points"));
+            // The points list becomes path markup by adding a leading move command and a closing
+            // command. For example, "0,0 10,0 10,10" becomes "M0,0 10,0 10,10Z", and the
+            // coordinates after the first are read as implicit line segments.
+            var geometry = Geometry.Parse("M" + (string)polygon.Attribute("points") + "Z");
             return CreateGeometryDrawing(polygon, geometry);
         }
 
@@ -203,23 +203,21 @@ namespace Privobex.Svg
         {
             var result = new TransformGroup();
             // Group 1 holds the function name. Each argument becomes one capture of group 2.
-            // Whitespace before a name stays part of group 1, so only the first function in a list
-            // separated by spaces matches "matrix" or "rotate" exactly.
-            foreach (Match match in Regex.Matches(text, @"(?<1>[^(]+)\(((?<2>[^,\s]+)[\s,]*)+\)", RegexOptions.ExplicitCapture))
+            foreach (Match match in Regex.Matches(text, @"(?<1>\w+)\(((?<2>[^,\s)]+)[\s,]*)+\)", RegexOptions.ExplicitCapture))
             {
                 var name = match.Groups[1].Value;
                 Transform transform;
                 if (name == "matrix")
                 {
                     // Uses all six matrix arguments in order. Fewer than six arguments make the
-                    // indexing throw. Numbers are parsed with the current culture.
+                    // indexing throw.
                     transform = new MatrixTransform(
-                        double.Parse(match.Groups[2].Captures[0].Value),
-                        double.Parse(match.Groups[2].Captures[1].Value),
-                        double.Parse(match.Groups[2].Captures[2].Value),
-                        double.Parse(match.Groups[2].Captures[3].Value),
-                        double.Parse(match.Groups[2].Captures[4].Value),
-                        double.Parse(match.Groups[2].Captures[5].Value)
+                        double.Parse(match.Groups[2].Captures[0].Value, CultureInfo.InvariantCulture),
+                        double.Parse(match.Groups[2].Captures[1].Value, CultureInfo.InvariantCulture),
+                        double.Parse(match.Groups[2].Captures[2].Value, CultureInfo.InvariantCulture),
+                        double.Parse(match.Groups[2].Captures[3].Value, CultureInfo.InvariantCulture),
+                        double.Parse(match.Groups[2].Captures[4].Value, CultureInfo.InvariantCulture),
+                        double.Parse(match.Groups[2].Captures[5].Value, CultureInfo.InvariantCulture)
                     );
                 }
                 else if (name == "rotate")
@@ -229,15 +227,15 @@ namespace Privobex.Svg
                     if (match.Groups[2].Captures.Count >= 3)
                     {
                         transform = new RotateTransform(
-                            double.Parse(match.Groups[2].Captures[0].Value),
-                            double.Parse(match.Groups[2].Captures[1].Value),
-                            double.Parse(match.Groups[2].Captures[2].Value)
+                            double.Parse(match.Groups[2].Captures[0].Value, CultureInfo.InvariantCulture),
+                            double.Parse(match.Groups[2].Captures[1].Value, CultureInfo.InvariantCulture),
+                            double.Parse(match.Groups[2].Captures[2].Value, CultureInfo.InvariantCulture)
                         );
                     }
                     else
                     {
                         transform = new RotateTransform(
-                            double.Parse(match.Groups[2].Captures[0].Value)
+                            double.Parse(match.Groups[2].Captures[0].Value, CultureInfo.InvariantCulture)
                         );
                     }
                 }
@@ -276,8 +274,8 @@ namespace Privobex.Svg
             if (string.IsNullOrEmpty(stroke)) return null;
 
             var miterLimit = (double?)context.Attribute("stroke-miterlimit");
-            // The stroke is always one unit wide, because stroke-width is never read.
-            var pen = new Pen(this.ConvertBrush(context, stroke), 1);
+            var width = (double?)context.Attribute("stroke-width") ?? 1;
+            var pen = new Pen(this.ConvertBrush(context, stroke), width);
             if (miterLimit != null)
                 pen.MiterLimit = miterLimit.Value;
 
