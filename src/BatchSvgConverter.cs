@@ -32,9 +32,9 @@ namespace Privobex.Svg
             try
             {
                 var conversionHost = new ConversionHost { files = files.ToArray() };
-                // ConversionHost derives from MarshalByRefObject, so the callback runs on a proxy.
-                // The AggregateException thrown by the host reaches the caller here and still
-                // passes through the finally block.
+                // ConversionHost is serializable, so the host and its pairs are copied into the
+                // domain and the callback runs there. The AggregateException thrown by the host
+                // reaches the caller here and still passes through the finally block.
                 domain.DoCallBack(conversionHost.Convert);
             }
             finally
@@ -43,7 +43,8 @@ namespace Privobex.Svg
             }
         }
 
-        private sealed class ConversionHost : MarshalByRefObject
+        [Serializable]
+        private sealed class ConversionHost
         {
             public FilePair[] files;
 
