@@ -175,15 +175,16 @@ namespace Privobex.Svg
             var link = FindById(use, targetId);
             var group = ConvertGroup(link);
             var style = new TransformGroup();
-            style.Children.Add(new TranslateTransform((double?)use.Attribute("x") ?? 0, (double?)use.Attribute("y") ?? 0));
             // Scales the referenced content to the requested width and height, falling back to its
             // natural size, which gives a ratio of 1. If the content has zero width or height,
-            // this divides by zero.
+            // this divides by zero. The x and y offset is applied after the scale, so it is not
+            // scaled with the content.
             style.Children.Add(new ScaleTransform(((double?)use.Attribute("width") ?? group.Bounds.Width) / group.Bounds.Width, ((double?)use.Attribute("height") ?? group.Bounds.Height) / group.Bounds.Height));
+            style.Children.Add(new TranslateTransform((double?)use.Attribute("x") ?? 0, (double?)use.Attribute("y") ?? 0));
             var transform = ConvertTransform((string)use.Attribute("transform") ?? string.Empty);
             style.Children.Add(transform);
             // Keeps any transform already present on the group and applies it before the
-            // translate, scale and attribute transform of this element.
+            // scale, translate and attribute transform of this element.
             if (group.Transform == null)
             {
                 group.Transform = style;
@@ -202,7 +203,8 @@ namespace Privobex.Svg
         private Transform ConvertTransform(string text)
         {
             var result = new TransformGroup();
-            // Group 1 holds the function name. Each argument becomes one capture of group 2.
+            // Group 1 holds the function name. Each argument becomes one capture of group 2. Each
+            // function is inserted first, so the last one in the list is applied first.
             foreach (Match match in Regex.Matches(text, @"(?<1>\w+)\(((?<2>[^,\s)]+)[\s,]*)+\)", RegexOptions.ExplicitCapture))
             {
                 var name = match.Groups[1].Value;
@@ -242,7 +244,7 @@ namespace Privobex.Svg
                 else
                     throw new NotSupportedException();
 
-                result.Children.Add(transform);
+                result.Children.Insert(0, transform);
             }
 
             return result;

@@ -70,6 +70,11 @@ namespace Privobex.Svg.Tests
             Assert.Equal(20, rotated.Width, 6);
             Assert.Equal(10, rotated.Height, 6);
 
+            // The last function is applied first: rotated to 20 by 10, then doubled across.
+            var listed = SvgConverter.Convert(SvgFiles.Write(folder, "listed.svg", string.Format(rect, "matrix(2 0 0 1 0 0) rotate(90)"))).Bounds;
+            Assert.Equal(40, listed.Width, 6);
+            Assert.Equal(10, listed.Height, 6);
+
             var culture = Thread.CurrentThread.CurrentCulture;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try
