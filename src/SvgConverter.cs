@@ -66,10 +66,9 @@ namespace Privobex.Svg
             visualContext.Close();
 
             // Can only render integer-size bitmaps.
-            var size = drawing.Bounds;
             var bitmap =
                 new RenderTargetBitmap(
-                    (int)size.Width,
+                    (int)drawing.Bounds.Width,
                     (int)drawing.Bounds.Height,
                     96,
                     96,
@@ -181,8 +180,7 @@ namespace Privobex.Svg
             // scaled with the content.
             style.Children.Add(new ScaleTransform(((double?)use.Attribute("width") ?? group.Bounds.Width) / group.Bounds.Width, ((double?)use.Attribute("height") ?? group.Bounds.Height) / group.Bounds.Height));
             style.Children.Add(new TranslateTransform((double?)use.Attribute("x") ?? 0, (double?)use.Attribute("y") ?? 0));
-            var transform = ConvertTransform((string)use.Attribute("transform") ?? string.Empty);
-            style.Children.Add(transform);
+            style.Children.Add(ConvertTransform((string)use.Attribute("transform") ?? string.Empty));
             // Keeps any transform already present on the group and applies it before the
             // scale, translate and attribute transform of this element.
             if (group.Transform == null)
