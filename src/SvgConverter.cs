@@ -106,13 +106,13 @@ namespace Privobex.Svg
             var brush = ConvertBrush(text);
             // The element's string value joins every text node beneath it, including text inside
             // nested children. A missing font-size attribute makes the double cast throw.
-            var rawText = new FormattedText((string)text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface((string)text.Attribute("font-family")), (double)text.Attribute("font-size"), brush);
-            var geometry = rawText.BuildGeometry(new Point(0, 0));
+            var formattedText = new FormattedText((string)text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface((string)text.Attribute("font-family")), (double)text.Attribute("font-size"), brush);
+            var geometry = formattedText.BuildGeometry(new Point(0, 0));
             var transform = new TransformGroup();
             // Moves the glyphs vertically by 2.5 times the difference between baseline and line
             // height. This value is negative whenever the baseline lies above the bottom of the
             // line.
-            transform.Children.Add(new TranslateTransform(0, (rawText.Baseline - rawText.Height) * 2.5));
+            transform.Children.Add(new TranslateTransform(0, (formattedText.Baseline - formattedText.Height) * 2.5));
             transform.Children.Add(ConvertTransform((string)text.Attribute("transform") ?? string.Empty));
             geometry.Transform = transform;
 
@@ -173,25 +173,25 @@ namespace Privobex.Svg
             var targetId = use.Attribute(XLink + "href").Value.TrimStart('#');
             var link = FindById(use, targetId);
             var group = ConvertGroup(link);
-            var style = new TransformGroup();
+            var placement = new TransformGroup();
             // Scales the referenced content to the requested width and height, falling back to its
             // natural size, which gives a ratio of 1. If the content has zero width or height,
             // this divides by zero. The x and y offset is applied after the scale, so it is not
             // scaled with the content.
-            style.Children.Add(new ScaleTransform(((double?)use.Attribute("width") ?? group.Bounds.Width) / group.Bounds.Width, ((double?)use.Attribute("height") ?? group.Bounds.Height) / group.Bounds.Height));
-            style.Children.Add(new TranslateTransform((double?)use.Attribute("x") ?? 0, (double?)use.Attribute("y") ?? 0));
-            style.Children.Add(ConvertTransform((string)use.Attribute("transform") ?? string.Empty));
+            placement.Children.Add(new ScaleTransform(((double?)use.Attribute("width") ?? group.Bounds.Width) / group.Bounds.Width, ((double?)use.Attribute("height") ?? group.Bounds.Height) / group.Bounds.Height));
+            placement.Children.Add(new TranslateTransform((double?)use.Attribute("x") ?? 0, (double?)use.Attribute("y") ?? 0));
+            placement.Children.Add(ConvertTransform((string)use.Attribute("transform") ?? string.Empty));
             // Keeps any transform already present on the group and applies it before the
             // scale, translate and attribute transform of this element.
             if (group.Transform == null)
             {
-                group.Transform = style;
+                group.Transform = placement;
             }
             else
             {
                 var combined = new TransformGroup();
                 combined.Children.Add(group.Transform);
-                combined.Children.Add(style);
+                combined.Children.Add(placement);
                 group.Transform = combined;
             }
 
@@ -328,11 +328,11 @@ namespace Privobex.Svg
                     return resource;
                 }
 
-                var referenceScope = scope.Elements().FirstOrDefault(e => ((string)e.Attribute("id")) == id);
-                if (referenceScope != null)
+                var reference = scope.Elements().FirstOrDefault(e => ((string)e.Attribute("id")) == id);
+                if (reference != null)
                 {
-                    if (referenceScope.Name.LocalName == "linearGradient")
-                        resource = ConvertLinearGradientBrush(referenceScope);
+                    if (reference.Name.LocalName == "linearGradient")
+                        resource = ConvertLinearGradientBrush(reference);
                     else
                         throw new InvalidOperationException();
 
@@ -402,9 +402,9 @@ namespace Privobex.Svg
         {
             for (var scope = context.Parent; scope != null; scope = scope.Parent)
             {
-                var referenceScope = scope.Elements().FirstOrDefault(e => ((string)e.Attribute("id")) == id);
-                if (referenceScope != null)
-                    return referenceScope;
+                var reference = scope.Elements().FirstOrDefault(e => ((string)e.Attribute("id")) == id);
+                if (reference != null)
+                    return reference;
             }
 
             return null;
