@@ -176,9 +176,9 @@ namespace Privobex.Svg
             var placement = new TransformGroup();
             // Scales the referenced content to the requested width and height, falling back to its
             // natural size, which gives a ratio of 1. If the content has zero width or height,
-            // this divides by zero. The x and y offset is applied after the scale, so it is not
-            // scaled with the content.
+            // this divides by zero.
             placement.Children.Add(new ScaleTransform(((double?)use.Attribute("width") ?? group.Bounds.Width) / group.Bounds.Width, ((double?)use.Attribute("height") ?? group.Bounds.Height) / group.Bounds.Height));
+            // The x and y offset is applied after the scale, so it is not scaled with the content.
             placement.Children.Add(new TranslateTransform((double?)use.Attribute("x") ?? 0, (double?)use.Attribute("y") ?? 0));
             placement.Children.Add(ConvertTransform((string)use.Attribute("transform") ?? string.Empty));
             // Keeps any transform already present on the group and applies it before the
