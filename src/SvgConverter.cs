@@ -66,10 +66,11 @@ namespace Privobex.Svg
             visualContext.Close();
 
             // Can only render integer-size bitmaps.
+            var size = drawing.Bounds;
             var bitmap =
                 new RenderTargetBitmap(
-                    (int)drawing.Bounds.Width,
-                    (int)drawing.Bounds.Height,
+                    (int)size.Width,
+                    (int)size.Height,
                     96,
                     96,
                     PixelFormats.Pbgra32
